@@ -445,7 +445,7 @@ namespace GartaNix
         {
             string logOnString = string.Format(
                 XmlSnippets.LogOn,
-                versionNumberApi, username, password, versionNumberLogOn);
+                versionNumberApi, System.Security.SecurityElement.Escape(username), System.Security.SecurityElement.Escape(password), versionNumberLogOn);
             XmlDocument xmlDoc = new XmlDocument();
             string response = null;
             try

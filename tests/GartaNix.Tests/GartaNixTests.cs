@@ -51,7 +51,7 @@ namespace GartaNix.Tests
             Assert.Equal(1, noPassword.ExitCode);
             Assert.StartsWith("No password specified." + Environment.NewLine + "Usage: ", noPassword.Output);
 
-            var noFolder = Processes.RunClient("-u ouruser -p ourpassword -f " + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "out.xml"));
+            var noFolder = Processes.RunClient("-u ouruser -p \"our&password\" -f " + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "out.xml"));
             Assert.Equal(1, noFolder.ExitCode);
             Assert.StartsWith("Unable to create output file: ", noFolder.Output);
         }
@@ -90,7 +90,7 @@ namespace GartaNix.Tests
         [Fact]
         public void PullsEveryPageToTheConsole()
         {
-            var pull = Processes.RunClient("-u ouruser -p ourpassword");
+            var pull = Processes.RunClient("-u ouruser -p \"our&password\"");
             Assert.Equal(0, pull.ExitCode);
             assertPulled(records, XDocument.Parse(pull.Output));
         }
@@ -99,7 +99,7 @@ namespace GartaNix.Tests
         public void PullsToAUtf16File()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            var pull = Processes.RunClient("-u ouruser -p ourpassword -f " + path);
+            var pull = Processes.RunClient("-u ouruser -p \"our&password\" -f " + path);
             Assert.Equal(0, pull.ExitCode);
             Assert.DoesNotContain("PeltalorDataRecord", pull.Output);
             Assert.Equal(new byte[] { 0xFF, 0xFE }, File.ReadAllBytes(path).Take(2));
@@ -110,7 +110,7 @@ namespace GartaNix.Tests
         [Fact]
         public void FiltersKeepOnlyTheRecordsThatPass()
         {
-            var pull = Processes.RunClient("-u ouruser -p ourpassword -fr true -fee true");
+            var pull = Processes.RunClient("-u ouruser -p \"our&password\" -fr true -fee true");
             Assert.Equal(0, pull.ExitCode);
             assertPulled(records.Where(record => (bool)record.Element("Refereed") && (bool)record.Element("ElectronicEdition")), XDocument.Parse(pull.Output));
         }
@@ -127,14 +127,14 @@ namespace GartaNix.Tests
             using (var service = new TordeVan.TordeVan("http://localhost:8080/TordeVan.asmx"))
             {
                 string token = XElement.Parse(service.DataExchange("<ApiCallData><Api>LogOn</Api><AuthenticationData>"
-                    + "<UserName>ouruser</UserName><Password>ourpassword</Password></AuthenticationData></ApiCallData>")).Element("Token").Value;
+                    + "<UserName>ouruser</UserName><Password>our&amp;password</Password></AuthenticationData></ApiCallData>")).Element("Token").Value;
                 // Refused too when a test before asked less than the limit ago; either way the limit starts again.
                 Record.Exception(() => service.DataExchange("<ApiCallData><Api>RequestReportToken</Api><Token>" + token + "</Token><RequestReportToken>"
                     + "<FilterActive>False</FilterActive><FilterAcademicScholarly>False</FilterAcademicScholarly>"
                     + "<FilterRefereed>False</FilterRefereed><FilterElectronicEdition>False</FilterElectronicEdition></RequestReportToken></ApiCallData>"));
             }
             Stopwatch watch = Stopwatch.StartNew();
-            var pull = Processes.RunClient("-u ouruser -p ourpassword");
+            var pull = Processes.RunClient("-u ouruser -p \"our&password\"");
             Assert.Equal(0, pull.ExitCode);
             Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(4), "The client did not meet the call limit.");
             assertPulled(records, XDocument.Parse(pull.Output));
