@@ -338,7 +338,7 @@ namespace GartaNix
                         // The sample client should only call RequestReportToken frequently for
                         // testing purposes - please cache your own records and don't call frequently!
                         // This code should never get executed - but let's give it a shot, anyway.
-                        Thread.Sleep(new TimeSpan(0,0,4));
+                        Thread.Sleep(new TimeSpan(0, 0, secondsToWaitForCallLimit));
                         requestReportToken(proxy);
                     }
                 }
