@@ -605,7 +605,7 @@ namespace GartaNix
 
         private string getPageOfRecords(WebserviceProxy proxy, int pageNumber)
         {
-            string pages = null;
+            string pageOfRecords = null;
             string requestString = string.Format(
                 XmlSnippets.RequestPagedData,
                 versionNumberApi, sessionToken, reportToken, pageNumber.ToString(), versionNumberRequestPagedData);
@@ -637,18 +637,18 @@ namespace GartaNix
                 return null;
             }
             XmlNode recordsNode = xmlDoc.SelectSingleNode("/ReturnValueData/PeltalorDataRecords");
-            pages = XElement.Parse(recordsNode.OuterXml).ToString();
-            pages = pages.Replace(XmlSnippets.PeltalorDataRecordsOpenTag + Environment.NewLine, string.Empty)
+            pageOfRecords = XElement.Parse(recordsNode.OuterXml).ToString();
+            pageOfRecords = pageOfRecords.Replace(XmlSnippets.PeltalorDataRecordsOpenTag + Environment.NewLine, string.Empty)
                 .Replace(XmlSnippets.PeltalorDataRecordsCloseTag, string.Empty);
 
-            if (pages.Length < 1)
+            if (pageOfRecords.Length < 1)
             {
                 lastWebServiceError = ApiErrors.EmptyPageData;
                 return null;
             }
             // We now have valid PeltalorDataRecord/{s} XML to put in the output stream;
-            // pages has the PeltalorDataRecord{s} xml in it in string format.
-            return pages;
+            // pageOfRecords has the PeltalorDataRecord{s} xml in it in string format.
+            return pageOfRecords;
         }
 
         /// <summary>
